@@ -70,7 +70,7 @@ public sealed class ProcessWatchdogService : IDisposable
         string gameDir,
         Func<string, Task<(bool Success, string? Ticket, string ErrorMessage)>> requestTicketAsync,
         Func<string, string, Task> reportSecurityEventAsync,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // This check and the later Add are not under one lock, so two concurrent calls can both
         // pass it.

@@ -6,7 +6,7 @@
 //   status.json      important message, servers with heartbeat times, slides (images in slides/)
 //   news.json        news posts by language
 // Blobs are written to blobs/, and each security event received is appended to security_events.log.
-// Usage: dotnet run --project stubs/Portal -- <port> <data folder>
+// Usage, in stubs/Portal: dotnet run -- <port> <data folder>
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;

@@ -1225,13 +1225,14 @@ public partial class MainWindow : Window
 
         // Literal backslash-n sequences in the text are also treated as newlines, along with real
         // CRLF.
-        var decoded = WebUtility.HtmlDecode(html)
+        var normalized = html
             .Replace("\\r\\n", "\n")
             .Replace("\\n", "\n")
             .Replace("\r\n", "\n");
 
-        var noBlocks = Regex.Replace(decoded, @"<\s*(br|p|/p|div|/div|li)\b[^>]*>", "\n", RegexOptions.IgnoreCase);
-        var noTags = Regex.Replace(noBlocks, "<[^>]+>", string.Empty);
+        var noBlocks = Regex.Replace(normalized, @"<\s*(br|p|/p|div|/div|li)\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+        // Entities are decoded only after the tags are gone, so an escaped "&lt;" stays as text.
+        var noTags = WebUtility.HtmlDecode(Regex.Replace(noBlocks, "<[^>]+>", string.Empty));
         // Runs of 3 or more newlines are collapsed to one blank line.
         var cleaned = Regex.Replace(noTags, @"\n{3,}", "\n\n");
         return cleaned.Trim();

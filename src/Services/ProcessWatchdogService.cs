@@ -92,7 +92,7 @@ public sealed class ProcessWatchdogService : IDisposable
         var sessionCts = new CancellationTokenSource();
 
         // The loop runs until sessionCts is cancelled, and that happens when the session is
-        // disposed.
+        // disposed or the client fails to start.
         _ = Task.Run(() => RunSessionPipeLoopAsync(pipeName, gameDir, hwid, requestTicketAsync, reportSecurityEventAsync, sessionCts.Token));
 
         var psi = new ProcessStartInfo
@@ -106,7 +106,18 @@ public sealed class ProcessWatchdogService : IDisposable
         psi.ArgumentList.Add($"--eq-ticket={ticketResult.Ticket}");
         psi.ArgumentList.Add($"--eq-pipe={pipeName}");
         psi.ArgumentList.Add($"--eq-hwid={hwid}");
-        var process = Process.Start(psi) ?? throw new InvalidOperationException("Não foi possível iniciar EQArena.exe.");
+        Process process;
+        try
+        {
+            process = Process.Start(psi) ?? throw new InvalidOperationException("Não foi possível iniciar EQArena.exe.");
+        }
+        catch
+        {
+            // No session will dispose sessionCts, so it is cancelled here to end the pipe loop.
+            sessionCts.Cancel();
+            sessionCts.Dispose();
+            throw;
+        }
         var session = new ManagedSession
         {
             PipeName = pipeName,
@@ -215,8 +226,8 @@ public sealed class ProcessWatchdogService : IDisposable
     }
 
     /// <summary>
-    /// Every 7 seconds this enumerates the client's loaded modules. On the first match it reports
-    /// once and kills the process tree.
+    /// Every 7 seconds this enumerates the client's loaded modules. On the first match it kills
+    /// the process tree and reports once.
     /// </summary>
     private async Task MonitorProcessLoopAsync(
         ManagedSession session,
@@ -253,7 +264,8 @@ public sealed class ProcessWatchdogService : IDisposable
                         if ((isForbiddenByName || isHijackDllInGame) && !session.TamperReported)
                         {
                             session.TamperReported = true;
-                            await reportSecurityEventAsync("InjectedModuleDetected", $"{modName} ({filePath})");
+                            // The kill comes before the report, so a report that fails (for
+                            // example with the network down) cannot leave the client running.
                             try
                             {
                                 session.Process.Kill(entireProcessTree: true);
@@ -262,6 +274,7 @@ public sealed class ProcessWatchdogService : IDisposable
                             {
                                 // ignore kill failure
                             }
+                            await reportSecurityEventAsync("InjectedModuleDetected", $"{modName} ({filePath})");
                             break;
                         }
                     }

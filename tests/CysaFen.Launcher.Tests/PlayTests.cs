@@ -72,8 +72,10 @@ public sealed class PlayTests
         Assert.Equal(10, _tickets.Count);
     }
 
-    [Fact]
-    public async Task A_client_with_an_injected_module_is_killed_and_reported()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task A_client_with_an_injected_module_is_killed_and_reported(bool reportReachesPortal)
     {
         using var portal = new PortalRun();
         var manifest = await SyncForPlayAsync(portal);
@@ -87,7 +89,8 @@ public sealed class PlayTests
         Environment.SetEnvironmentVariable("LD_PRELOAD", injected);
         try
         {
-            await LaunchAsync(portal, watchdog, manifest);
+            await LaunchAsync(portal, watchdog, manifest,
+                reportReachesPortal ? portal.ReportAsync(manifest) : (_, _) => throw new HttpRequestException("network down"));
         }
         finally
         {
@@ -95,8 +98,9 @@ public sealed class PlayTests
         }
 
         // The watchdog looks at the modules every 7 seconds; the client would run 12.
-        await WaitUntilAsync(() => portal.SecurityEvents.Contains("InjectedModuleDetected libspeedhack.so"), 11);
-        await WaitUntilAsync(() => counts.Count == 2, 3);
+        await WaitUntilAsync(() => counts.Count == 2, 11);
+        if (reportReachesPortal)
+            await WaitUntilAsync(() => portal.SecurityEvents.Contains("InjectedModuleDetected libspeedhack.so"), 3);
     }
 
     /// <summary>
@@ -111,7 +115,7 @@ public sealed class PlayTests
         return manifest;
     }
 
-    private Task LaunchAsync(PortalRun portal, ProcessWatchdogService watchdog, PatchManifest manifest) =>
+    private Task LaunchAsync(PortalRun portal, ProcessWatchdogService watchdog, PatchManifest manifest, Func<string, string, Task>? report = null) =>
         watchdog.LaunchGameAsync(
             manifest,
             portal.Patcher.GameDirectory,
@@ -125,7 +129,7 @@ public sealed class PlayTests
                     _tickets.Add(ticket.Ticket!);
                 return ticket;
             },
-            portal.ReportAsync(manifest));
+            report ?? portal.ReportAsync(manifest));
 
     private static async Task WaitUntilAsync(Func<bool> condition, int seconds)
     {

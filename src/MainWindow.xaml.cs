@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         _launchedAfterUpdate = launchedAfterUpdate;
         _http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("BrameTix/1.0.2");
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd("BrameTix/" + SelfUpdateService.CurrentLauncherVersion);
         _api = new LauncherApiService(_http, LogTrace);
         _patcher = new PatcherService(_http);
         _watchdog = new ProcessWatchdogService();
@@ -131,7 +131,7 @@ public partial class MainWindow : Window
         ResetTraceLog();
         LogTrace("MainWindow ctor: after LoadConfig");
 
-        LauncherVersionText.Text = "v" + "1.0.2";
+        LauncherVersionText.Text = "v" + SelfUpdateService.CurrentLauncherVersion;
         LocalVerValue.Text = ReadLocalInstalledVersion();
 
         ApplyLocalization();
@@ -726,9 +726,9 @@ public partial class MainWindow : Window
         {
             LogTrace($"BtnPlay_Click Exception: {ex.GetType().Name}: {ex.Message}");
             // Errors whose message starts with "MAX_CLIENTS:" get a localized limit text with the
-            // fixed value 10. Other errors show their raw message.
+            // watchdog's client limit. Other errors show their raw message.
             var friendlyMessage = ex.Message.StartsWith("MAX_CLIENTS:", StringComparison.Ordinal)
-                ? LauncherLocalization.Get(_config.Language, "max_clients_reached", 10)
+                ? LauncherLocalization.Get(_config.Language, "max_clients_reached", ProcessWatchdogService.MaxConcurrentClients)
                 : ex.Message;
 
             MessageBox.Show(
@@ -1129,16 +1129,16 @@ public partial class MainWindow : Window
             BtnPlay.IsEnabled = false;
             BtnPlay.FontSize = liveCount > 0 ? 14.5 : 21;
             BtnPlay.Content = liveCount > 0
-                ? LauncherLocalization.Get(lang, "play_another", liveCount, 10)
+                ? LauncherLocalization.Get(lang, "play_another", liveCount, ProcessWatchdogService.MaxConcurrentClients)
                 : LauncherLocalization.Get(lang, "play");
             return;
         }
 
-        if (liveCount >= 10)
+        if (liveCount >= ProcessWatchdogService.MaxConcurrentClients)
         {
             BtnPlay.IsEnabled = false;
             BtnPlay.FontSize = 16;
-            BtnPlay.Content = LauncherLocalization.Get(lang, "max_clients_btn", liveCount, 10);
+            BtnPlay.Content = LauncherLocalization.Get(lang, "max_clients_btn", liveCount, ProcessWatchdogService.MaxConcurrentClients);
             return;
         }
 
@@ -1146,7 +1146,7 @@ public partial class MainWindow : Window
         if (liveCount > 0)
         {
             BtnPlay.FontSize = 14.5;
-            BtnPlay.Content = LauncherLocalization.Get(lang, "play_another", liveCount, 10);
+            BtnPlay.Content = LauncherLocalization.Get(lang, "play_another", liveCount, ProcessWatchdogService.MaxConcurrentClients);
         }
         else
         {

@@ -15,7 +15,7 @@ public sealed class ProcessWatchdogService : IDisposable
     /// <summary>
     /// Each session holds one running client, so at most ten clients run at once.
     /// </summary>
-    private const int MaxConcurrentClients = 10;
+    public const int MaxConcurrentClients = 10;
 
     /// <summary>
     /// Guards _sessions, because the Exited event, the monitor loop and UI callers all touch the

@@ -11,7 +11,7 @@ namespace CysaFen.Launcher.Services;
 /// </summary>
 public static class SelfUpdateService
 {
-    private const string CurrentLauncherVersion = "1.0.2";
+    public const string CurrentLauncherVersion = "1.0.2";
 
     /// <summary>
     /// Returns true when this process ran as the swap helper, and the caller should then exit.

@@ -275,7 +275,7 @@ public partial class MainWindow : Window
             {
                 var state = JsonSerializer.Deserialize<LocalPatchState>(File.ReadAllText(statePath));
                 if (!string.IsNullOrWhiteSpace(state?.ClientVersion))
-                    return state.ClientVersion!;
+                    return state.ClientVersion;
             }
         }
         catch
@@ -1013,14 +1013,14 @@ public partial class MainWindow : Window
             p.Scale.ScaleY = p.BaseScaleY * (0.85 + (0.30 * flicker)) * shrink;
             // The tilt follows the direction of motion. Radians are converted to degrees and
             // damped to 55%.
-            p.Rotate.Angle = Math.Atan2(p.VelocityX + sway, -p.VelocityY) * 57.29577951308232 * 0.55;
+            p.Rotate.Angle = Math.Atan2(p.VelocityX + sway, -p.VelocityY) * (180.0 / Math.PI) * 0.55;
             p.Visual.Opacity = Math.Clamp(p.BaseOpacity * fadeIn * flicker, 0.0, 1.0);
         }
     }
 
-    private void LanguageComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void LanguageComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (LanguageComboBox.SelectedItem is System.Windows.Controls.ComboBoxItem item && item.Tag is string tag)
+        if (LanguageComboBox.SelectedItem is ComboBoxItem item && item.Tag is string tag)
         {
             // Setting SelectedItem inside ApplyLocalization raises this event again. The equality
             // check stops that from saving and refreshing a second time.
@@ -1037,7 +1037,7 @@ public partial class MainWindow : Window
     private void ApplyLocalization()
     {
         var lang = _config.Language;
-        SubtitleText.Text = LauncherLocalization.Get(lang, "subtitle") ?? "";
+        SubtitleText.Text = LauncherLocalization.Get(lang, "subtitle");
         NewsHeaderLabel.Text = LauncherLocalization.Get(lang, "news_header");
         ServersHeaderLabel.Text = LauncherLocalization.Get(lang, "servers_header");
         BtnSite.Content = LauncherLocalization.Get(lang, "site");
@@ -1064,7 +1064,7 @@ public partial class MainWindow : Window
 
         UpdateWatchdogStatus(_watchdog.ActiveCount);
 
-        foreach (System.Windows.Controls.ComboBoxItem item in LanguageComboBox.Items)
+        foreach (ComboBoxItem item in LanguageComboBox.Items)
         {
             if (item.Tag is string tag && tag == lang)
             {

@@ -13,8 +13,8 @@ namespace CysaFen.Launcher
         private const string SingleInstanceMutexName = "CysaFenLauncher_SingleInstance_Mutex";
         private const string FocusPipeName           = "CysaFenLauncher_FocusPipe";
 
-        private Mutex _instanceMutex;
-        private CancellationTokenSource _focusPipeCts;
+        private Mutex? _instanceMutex;
+        private CancellationTokenSource? _focusPipeCts;
 
         protected override void OnStartup(StartupEventArgs e)
         {
